@@ -113,6 +113,7 @@ public class SaveGameManager : MonoBehaviour
 		// Every key for one save starts with profile, a dot, the slot number and a dot, e.g.
 		// profile "p1", slot 3 gives "p1.3.".
 		string prefix = profile + '.' + saveNum + '.';
+		PlayerPrefs.SetString(prefix + "keyExists", "true");
 		string pName;
 		for(persistIndex = 0; persistIndex < persistentSaveObjs.Count; persistIndex++)
 		{
@@ -191,8 +192,6 @@ public class SaveGameManager : MonoBehaviour
 		}
 		
 		
-		// RemoveAt does not step the index back, so the entry that slides into this slot is not
-		// visited on this pass.
 		for( persistIndex = 0; persistIndex < persistentSaveObjs.Count; persistIndex++ )
 		{
 			if( persistentSaveObjs[persistIndex] != null )
@@ -202,6 +201,7 @@ public class SaveGameManager : MonoBehaviour
 			else
 			{
 				persistentSaveObjs.RemoveAt(persistIndex);
+				persistIndex--;
 			}
 
 		}
@@ -421,20 +421,20 @@ public class SaveGameManager : MonoBehaviour
 			saveObjs = (GameDataSaver[])temp.ToArray(typeof(GameDataSaver));
 		}
 
-		// Removing inside a forward loop skips the element that moves into slot i; a second null
-		// in a row stays until the next call.
 		for(int i=0;i<dynamicSaveObjs.Count;i++)
 		{
 			go = (GameDataSaver)dynamicSaveObjs[i];
 			if(go == null)
 			{
 				dynamicSaveObjs.RemoveAt(i);
+				i--;
 			}
 			else
 			{
 				if(go.gameObject == null)
 				{
 					dynamicSaveObjs.RemoveAt(i);
+					i--;
 				}
 				else
 				{
@@ -458,12 +458,14 @@ public class SaveGameManager : MonoBehaviour
 			if(go == null)
 			{
 				persistentSaveObjs.RemoveAt(i);
+				i--;
 			}
 			else
 			{
 				if(go.gameObject == null)
 				{
 					persistentSaveObjs.RemoveAt(i);
+					i--;
 				}
 				else
 				{

@@ -1,6 +1,28 @@
 using System;
 using UnityEngine;
 
+public class SaveGameMaster
+{
+	public static bool saveGameLoaded = false;
+	public static int saveGameNum;
+	private static string activeProfile;
+
+	public static string GetActiveProfile()
+	{
+		return activeProfile;
+	}
+
+	public static void SetActiveProfile(string profile)
+	{
+		activeProfile = profile;
+	}
+
+	public static void UnsetSaveGameLoadedFlag()
+	{
+		saveGameLoaded = false;
+	}
+}
+
 public class SaveGameInfo
 {
 	public string name;

@@ -24,11 +24,16 @@ public class SaveGameTests
 
 	public SaveGameTests()
 	{
-		foreach(UnityEngine.Object go in UnityEngine.Object.FindObjectsOfType(typeof(GameObject)))
-			UnityEngine.Object.DestroyImmediate(go);
+		ClearScene();
 		Application.isEditor = false;
 		Application.isPlaying = true;
 		Application.platform = RuntimePlatform.LinuxPlayer;
+	}
+
+	static void ClearScene()
+	{
+		foreach(UnityEngine.Object go in UnityEngine.Object.FindObjectsOfType(typeof(GameObject)))
+			UnityEngine.Object.DestroyImmediate(go);
 	}
 
 	static GameDataSaver NewSavable(string name)
@@ -82,8 +87,7 @@ public class SaveGameTests
 		StatsOf(player).parts = new Component[] { StatsOf(enemy), StatsOf(door) };
 		StatsOf(door).label = "open";
 		manager.Save(profile, slot);
-		foreach(UnityEngine.Object go in UnityEngine.Object.FindObjectsOfType(typeof(GameObject)))
-			UnityEngine.Object.DestroyImmediate(go);
+		ClearScene();
 		BuildScene();
 	}
 

@@ -801,15 +801,15 @@ public class SaveGameManager : MonoBehaviour
 			
 			System.Type compType;
 			
-			// The type of the first match decides the array element type, so a member must not mix
-			// GameObjects and components.
+			// A first match that is a GameObject gives a GameObject array, so a member must not mix
+			// GameObjects and components; components take the member's own element type.
 			if(array[0] is GameObject)
 			{
 				compType = typeof(GameObject);
 			}
 			else
 			{
-				compType = typeof(Component);
+				compType = (queueItem.member is FieldInfo ? ((FieldInfo)queueItem.member).FieldType : ((PropertyInfo)queueItem.member).PropertyType).GetElementType();
 			}
 
 
@@ -843,7 +843,7 @@ public class SaveGameManager : MonoBehaviour
 			
 			
 		}
-		
+		refQueue.Clear();
 		
 	}
 	

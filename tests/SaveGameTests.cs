@@ -13,6 +13,7 @@ public class Stats : MonoBehaviour
 	public GameObject target;
 	public Stats buddy;
 	public Component[] parts;
+	public Stats[] team;
 }
 
 public class SaveGameTests
@@ -43,7 +44,7 @@ public class SaveGameTests
 		GameDataSaver saver = (GameDataSaver)go.AddComponent(typeof(GameDataSaver));
 		ComponentMemberList list = new ComponentMemberList();
 		list.name = "Stats";
-		list.members = new string[] { "health", "label", "target", "buddy", "parts" };
+		list.members = new string[] { "health", "label", "target", "buddy", "parts", "team" };
 		saver.componentsToSave = new ComponentMemberList[] { list };
 		return saver;
 	}
@@ -85,6 +86,7 @@ public class SaveGameTests
 		StatsOf(player).target = enemy.gameObject;
 		StatsOf(player).buddy = StatsOf(enemy);
 		StatsOf(player).parts = new Component[] { StatsOf(enemy), StatsOf(door) };
+		StatsOf(player).team = new Stats[] { StatsOf(door) };
 		StatsOf(door).label = "open";
 		manager.Save(profile, slot);
 		ClearScene();
@@ -140,6 +142,7 @@ public class SaveGameTests
 		Assert.Same(enemy.gameObject, StatsOf(player).target);
 		Assert.Same(StatsOf(enemy), StatsOf(player).buddy);
 		Assert.Equal(new Component[] { StatsOf(enemy), StatsOf(door) }, StatsOf(player).parts);
+		Assert.Equal(new Stats[] { StatsOf(door) }, StatsOf(player).team);
 	}
 
 	[Fact]

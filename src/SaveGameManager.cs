@@ -289,11 +289,11 @@ public class SaveGameManager : MonoBehaviour
 
 		// Grows the array by one each time, e.g. length 4 becomes 5 with the new object at index
 		// 4.
-		GameDataSaver[] newSaveObjs = saveObjs;
+		GameDataSaver[] oldSaveObjs = saveObjs;
 
 		saveObjs = new GameDataSaver[ saveObjs.Length+1 ];
 
-		newSaveObjs.CopyTo( saveObjs, 0 );
+		oldSaveObjs.CopyTo( saveObjs, 0 );
 		saveObjs[ saveObjs.Length-1 ] = o;
 		return saveObjs.Length;
 
@@ -400,7 +400,7 @@ public class SaveGameManager : MonoBehaviour
 	protected void PrepareList()
 	{
 
-		GameDataSaver go;
+		GameDataSaver sObj;
 	
 		//cleanup index, get rid of null entries
 		if( saveObjs != null )
@@ -408,14 +408,14 @@ public class SaveGameManager : MonoBehaviour
 			ArrayList temp = new ArrayList();
 			for(int i=0;i<saveObjs.Length;i++)
 			{
-				go = saveObjs[i];
-				if(go != null && go.gameObject != null)
+				sObj = saveObjs[i];
+				if(sObj != null && sObj.gameObject != null)
 				{
 					//give the object a guid if it doesn't already have one.
-					if(go.ObjGUID == Guid.Empty)
-						go.ObjGUID = Guid.NewGuid();
+					if(sObj.ObjGUID == Guid.Empty)
+						sObj.ObjGUID = Guid.NewGuid();
 					
-					temp.Add(go);
+					temp.Add(sObj);
 				}
 			}
 			saveObjs = (GameDataSaver[])temp.ToArray(typeof(GameDataSaver));
@@ -423,23 +423,23 @@ public class SaveGameManager : MonoBehaviour
 
 		for(int i=0;i<dynamicSaveObjs.Count;i++)
 		{
-			go = (GameDataSaver)dynamicSaveObjs[i];
-			if(go == null)
+			sObj = (GameDataSaver)dynamicSaveObjs[i];
+			if(sObj == null)
 			{
 				dynamicSaveObjs.RemoveAt(i);
 				i--;
 			}
 			else
 			{
-				if(go.gameObject == null)
+				if(sObj.gameObject == null)
 				{
 					dynamicSaveObjs.RemoveAt(i);
 					i--;
 				}
 				else
 				{
-					if(go.ObjGUID == Guid.Empty)
-						go.ObjGUID = Guid.NewGuid();
+					if(sObj.ObjGUID == Guid.Empty)
+						sObj.ObjGUID = Guid.NewGuid();
 				}
 
 			}
@@ -454,23 +454,23 @@ public class SaveGameManager : MonoBehaviour
 		
 		for(int i=0;i<persistentSaveObjs.Count;i++)
 		{
-			go = (GameDataSaver)persistentSaveObjs[i];
-			if(go == null)
+			sObj = (GameDataSaver)persistentSaveObjs[i];
+			if(sObj == null)
 			{
 				persistentSaveObjs.RemoveAt(i);
 				i--;
 			}
 			else
 			{
-				if(go.gameObject == null)
+				if(sObj.gameObject == null)
 				{
 					persistentSaveObjs.RemoveAt(i);
 					i--;
 				}
 				else
 				{
-					if(go.ObjGUID == Guid.Empty)
-						go.ObjGUID = Guid.NewGuid();
+					if(sObj.ObjGUID == Guid.Empty)
+						sObj.ObjGUID = Guid.NewGuid();
 				}
 
 			}
@@ -488,11 +488,11 @@ public class SaveGameManager : MonoBehaviour
 	/// </summary>
 	protected String ExtractPrefabNameFromPath( String path )
 	{
-		int ix, ix2;
-		ix = path.LastIndexOf('/')+1;
-		ix2 = path.LastIndexOf(".prefab");
+		int nameStart, nameEnd;
+		nameStart = path.LastIndexOf('/')+1;
+		nameEnd = path.LastIndexOf(".prefab");
 		
-		return path.Substring(ix, ix2-ix);
+		return path.Substring(nameStart, nameEnd-nameStart);
 	}
 
 	/// <summary>
@@ -718,20 +718,20 @@ public class SaveGameManager : MonoBehaviour
 
 	protected System.Collections.ArrayList refQueue = new System.Collections.ArrayList();
 
-	public void AddEZRef(object field, EZReferenceID id, object comp)
+	public void AddEZRef(object member, EZReferenceID id, object comp)
 	{
 		REF_QUEUE_ITEM queueItem = new REF_QUEUE_ITEM();
-		queueItem.member = field;
+		queueItem.member = member;
 		queueItem.IDs = new EZReferenceID[1];
 		queueItem.IDs[0] = id;
 		queueItem.component = comp;
 		refQueue.Add(queueItem);
 	}
 		
-	public void AddEZRefArray(object field, string[] ids, object comp)
+	public void AddEZRefArray(object member, string[] ids, object comp)
 	{
 		REF_QUEUE_ITEM queueItem;
-		queueItem.member = field;
+		queueItem.member = member;
 		queueItem.component = comp;
 
 		queueItem.IDs = new EZReferenceID[ids.Length];
@@ -756,24 +756,24 @@ public class SaveGameManager : MonoBehaviour
 		
 		GameDataSaver sObj;
 		object o;
-		bool isFieldArray = false;
+		bool isArray = false;
 		for(int i=0;i<refQueue.Count;i++)
 		{
 			
 			queueItem = (REF_QUEUE_ITEM)refQueue[i];
 			
 			
-			isFieldArray = false;
+			isArray = false;
 			
 			array.Clear();
 			
 			if(queueItem.member is FieldInfo)
 			{
-				isFieldArray = ((FieldInfo)queueItem.member).FieldType.IsArray;
+				isArray = ((FieldInfo)queueItem.member).FieldType.IsArray;
 			}
 			else
 			{
-				isFieldArray = ((PropertyInfo)queueItem.member).PropertyType.IsArray;
+				isArray = ((PropertyInfo)queueItem.member).PropertyType.IsArray;
 			}
 			
 			
@@ -815,7 +815,7 @@ public class SaveGameManager : MonoBehaviour
 
 			if(queueItem.member is FieldInfo)
 			{
-				if(isFieldArray)
+				if(isArray)
 				{
 					
 					((FieldInfo)queueItem.member).SetValue( queueItem.component, array.ToArray(compType) );
@@ -828,7 +828,7 @@ public class SaveGameManager : MonoBehaviour
 			}
 			else
 			{
-				if(isFieldArray)
+				if(isArray)
 				{
 					
 					((PropertyInfo)queueItem.member).SetValue( queueItem.component, array.ToArray(compType), null );

@@ -114,11 +114,9 @@ public class SaveGameManager : MonoBehaviour
 		// profile "p1", slot 3 gives "p1.3.".
 		string prefix = profile + '.' + saveNum + '.';
 		PlayerPrefs.SetString(prefix + "keyExists", "true");
-		string pName;
 		for(persistIndex = 0; persistIndex < persistentSaveObjs.Count; persistIndex++)
 		{
-			pName = prefix + ((GameDataSaver)persistentSaveObjs[persistIndex]).gameObject.name;
-			PlayerPrefs.SetString(prefix + "named"+persistIndex, pName);
+			PlayerPrefs.SetString(prefix + "named"+persistIndex, prefix + ((GameDataSaver)persistentSaveObjs[persistIndex]).gameObject.name);
 			( (GameDataSaver)persistentSaveObjs[persistIndex] ).Save( profile, saveNum, ((GameDataSaver)persistentSaveObjs[persistIndex]).gameObject.name );
 			
 		}
@@ -234,8 +232,7 @@ public class SaveGameManager : MonoBehaviour
 
 	public static bool SaveGameExists( string profile, int saveNum )
 	{
-		string s = profile + '.' + saveNum + '.' + "keyExists";
-		return PlayerPrefs.HasKey( s ); 
+		return PlayerPrefs.HasKey( profile + '.' + saveNum + '.' + "keyExists" ); 
 		
 	}
 
@@ -317,7 +314,7 @@ public class SaveGameManager : MonoBehaviour
 		
 		for(int i = 0 ; i < dynamicSaveObjs.Count; i++)
 		{
-			if( ( (GameDataSaver)dynamicSaveObjs[i] ).Equals( o ) )
+			if( dynamicSaveObjs[i].Equals( o ) )
 				return i+1;
 		}
 		
@@ -343,7 +340,7 @@ public class SaveGameManager : MonoBehaviour
 			//Check to see if this object is saved in the index
 			for(int j=0;j<saveObjs.Length;j++)
 			{
-				if( saveObjs[j] == ((GameDataSaver)sObjs[i]) )
+				if( saveObjs[j] == sObjs[i] )
 				{
 					found=true;
 					break;
@@ -536,11 +533,7 @@ public class SaveGameManager : MonoBehaviour
 		if(gds == null)
 			return new EZReferenceID();
 
-		Guid g = gds.ObjGUID;
-		
-		EZReferenceID ezRef = new EZReferenceID(g, 0);
-
-		return ezRef;
+		return new EZReferenceID(gds.ObjGUID, 0);
 
 	}
 
@@ -554,11 +547,7 @@ public class SaveGameManager : MonoBehaviour
 		if(gds == null)
 			return new EZReferenceID();
 		
-		Guid g = gds.ObjGUID;
-		
-		EZReferenceID ezRef = new EZReferenceID(g, gds.GetComponentIndex(c));
-		
-		return ezRef;
+		return new EZReferenceID(gds.ObjGUID, gds.GetComponentIndex(c));
 		
 	}
 
@@ -594,7 +583,7 @@ public class SaveGameManager : MonoBehaviour
 		{
 			if( saveObjs[i].ObjGUID == guid )
 			{
-				return (GameDataSaver) saveObjs[i];
+				return saveObjs[i];
 			}
 		}
 		

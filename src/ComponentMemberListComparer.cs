@@ -11,14 +11,9 @@ public class ComponentMemberListComparer : IComparer
 {
 	#region IComparer Members
 	
-	private static ComponentMemberList l1;
-	private static ComponentMemberList l2;
-	
 	int IComparer.Compare (object a, object b)
 	{
-		l1 = (ComponentMemberList)a;
-		l2 = (ComponentMemberList)b;
-		return l1.name.CompareTo( l2.name );
+		return ((ComponentMemberList)a).name.CompareTo( ((ComponentMemberList)b).name );
 		
 	}
 	

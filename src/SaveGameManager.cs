@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-[@RequireComponent(typeof(SaveGameManagerHelper))]
-[@ExecuteInEditMode]
+[RequireComponent(typeof(SaveGameManagerHelper))]
+[ExecuteInEditMode]
 public class SaveGameManager : MonoBehaviour
 {
 	private bool restoredGame = false;

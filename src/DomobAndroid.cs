@@ -3,12 +3,12 @@ using UnityEngine;
 
 public class DomobAndroid
 {
+    /// <summary>
+    /// The position of each member is the int sent to the Java side, so reordering or inserting
+    /// members changes which size is requested.
+    /// </summary>
     public enum BannerSize
     {
-        /// <summary>
-        /// The position of each member is the int sent to the Java side, so reordering or inserting
-        /// members changes which size is requested.
-        /// </summary>
         INLINE_SIZE_320X50,
         INLINE_SIZE_300X250,
         INLINE_SIZE_600X94,

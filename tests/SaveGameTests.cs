@@ -113,26 +113,26 @@ public class SaveGameTests
 		manager.CallBeforeSave(delegate { StatsOf(player).health = 7; });
 		Time.timeScale = 0.5f;
 
-		manager.Save("j1", 1);
+		manager.Save("save", 1);
 
 		Assert.Equal(0.5f, Time.timeScale);
-		Assert.Equal("Player", PlayerPrefs.GetString("j1.1.0.name"));
-		Assert.Equal(player.ObjGUID.ToString(), PlayerPrefs.GetString("j1.1.0.guid"));
-		Assert.Equal("7", PlayerPrefs.GetString("j1.1.0.Stats.health"));
-		Assert.Equal("Enemy", PlayerPrefs.GetString("j1.1.dyn0.name"));
-		Assert.Equal("3", PlayerPrefs.GetString("j1.1.dyn0.Stats.health"));
-		Assert.Equal("j1.1.Door", PlayerPrefs.GetString("j1.1.named0"));
-		Assert.Equal(door.ObjGUID.ToString(), PlayerPrefs.GetString("j1.1.Door.guid"));
+		Assert.Equal("Player", PlayerPrefs.GetString("save.1.0.name"));
+		Assert.Equal(player.ObjGUID.ToString(), PlayerPrefs.GetString("save.1.0.guid"));
+		Assert.Equal("7", PlayerPrefs.GetString("save.1.0.Stats.health"));
+		Assert.Equal("Enemy", PlayerPrefs.GetString("save.1.dyn0.name"));
+		Assert.Equal("3", PlayerPrefs.GetString("save.1.dyn0.Stats.health"));
+		Assert.Equal("save.1.Door", PlayerPrefs.GetString("save.1.named0"));
+		Assert.Equal(door.ObjGUID.ToString(), PlayerPrefs.GetString("save.1.Door.guid"));
 		Assert.NotEqual(Guid.Empty, door.ObjGUID);
 	}
 
 	[Fact]
 	public void LoadRestoresValuesRespawnsAndRelinksReferences()
 	{
-		SaveAndChangeScene("j2", 1);
+		SaveAndChangeScene("load", 1);
 		manager.SendMessage("Start");
 
-		manager.Load("j2", 1);
+		manager.Load("load", 1);
 
 		GameDataSaver enemy = FindSpawned();
 		Assert.Equal(5, StatsOf(player).health);
@@ -148,8 +148,8 @@ public class SaveGameTests
 	[Fact]
 	public void StartLoadsTheMastersSlotThenCallsBackOnce()
 	{
-		SaveAndChangeScene("j3", 2);
-		SaveGameMaster.SetActiveProfile("j3");
+		SaveAndChangeScene("start", 2);
+		SaveGameMaster.SetActiveProfile("start");
 		SaveGameMaster.saveGameNum = 2;
 		SaveGameMaster.saveGameLoaded = true;
 		ArrayList seen = new ArrayList();
@@ -170,10 +170,10 @@ public class SaveGameTests
 	public void SaveGameExistsOnlyAfterASaveToThatSlot()
 	{
 		BuildScene();
-		Assert.False(SaveGameManager.SaveGameExists("j4", 1));
-		manager.Save("j4", 1);
-		Assert.True(SaveGameManager.SaveGameExists("j4", 1));
-		Assert.False(SaveGameManager.SaveGameExists("j4", 2));
+		Assert.False(SaveGameManager.SaveGameExists("exists", 1));
+		manager.Save("exists", 1);
+		Assert.True(SaveGameManager.SaveGameExists("exists", 1));
+		Assert.False(SaveGameManager.SaveGameExists("exists", 2));
 	}
 
 	[Fact]
@@ -191,11 +191,11 @@ public class SaveGameTests
 
 		manager.RemoveSaveObject(player);
 		manager.RemoveSaveObject(enemy);
-		manager.Save("j5", 1);
+		manager.Save("register", 1);
 
-		Assert.Equal("Other", PlayerPrefs.GetString("j5.1.0.name"));
-		Assert.False(PlayerPrefs.HasKey("j5.1.1.name"));
-		Assert.False(PlayerPrefs.HasKey("j5.1.dyn0.name"));
+		Assert.Equal("Other", PlayerPrefs.GetString("register.1.0.name"));
+		Assert.False(PlayerPrefs.HasKey("register.1.1.name"));
+		Assert.False(PlayerPrefs.HasKey("register.1.dyn0.name"));
 	}
 
 	[Fact]
@@ -205,11 +205,11 @@ public class SaveGameTests
 		GameDataSaver child = NewSavable("Child");
 		child.ObjGUID = Guid.NewGuid();
 		StatsOf(player).target = child.gameObject;
-		manager.Save("j5c", 1);
+		manager.Save("children", 1);
 		StatsOf(player).target = null;
 
 		manager.AddDynamicChildren(new ArrayList { child });
-		manager.Load("j5c", 1);
+		manager.Load("children", 1);
 
 		Assert.Same(child.gameObject, StatsOf(player).target);
 	}
@@ -226,13 +226,13 @@ public class SaveGameTests
 		UnityEngine.Object.DestroyImmediate(named[0].gameObject);
 		UnityEngine.Object.DestroyImmediate(named[1].gameObject);
 
-		manager.Save("p", 1);
+		manager.Save("destroyed", 1);
 
-		Assert.False(PlayerPrefs.HasKey("p.1.P0.name"));
-		Assert.False(PlayerPrefs.HasKey("p.1.P1.name"));
+		Assert.False(PlayerPrefs.HasKey("destroyed.1.P0.name"));
+		Assert.False(PlayerPrefs.HasKey("destroyed.1.P1.name"));
 		UnityEngine.Object.DestroyImmediate(named[2].gameObject);
 		StatsOf(named[3]).health = 1;
-		manager.Load("p", 1);
+		manager.Load("destroyed", 1);
 		Assert.Equal(9, StatsOf(named[3]).health);
 	}
 
@@ -241,7 +241,7 @@ public class SaveGameTests
 	{
 		BuildScene();
 		manager.SendMessage("Start");
-		manager.Save("j6", 1);
+		manager.Save("refs", 1);
 		EZReferenceID goRef = manager.GetGOEZRef(player.gameObject);
 		EZReferenceID compRef = manager.GetComponentEZRef(StatsOf(door));
 		Assert.Equal(player.ObjGUID, goRef.objGUID);
@@ -256,7 +256,7 @@ public class SaveGameTests
 		StatsOf(player).target = before;
 		manager.AddEZRef(typeof(Stats).GetField("target"), new EZReferenceID(Guid.NewGuid(), 0), StatsOf(player));
 		manager.AddEZRef(typeof(Stats).GetField("buddy"), compRef, StatsOf(player));
-		manager.Load("j6", 1);
+		manager.Load("refs", 1);
 
 		Assert.Same(before, StatsOf(player).target);
 		Assert.Same(StatsOf(door), StatsOf(player).buddy);
@@ -270,7 +270,7 @@ public class SaveGameTests
 		Assert.Equal(0.0f, manager.GetProgress());
 		manager.AddSaveObject(player);
 		manager.SendMessage("Start");
-		manager.Save("j7", 1);
+		manager.Save("progress", 1);
 		Assert.Equal(1.0f, manager.GetProgress());
 	}
 
